@@ -43,6 +43,7 @@ namespace Modbus_Client
 
         static void Main(string[] args)
         {
+            if (args.Length > 0) cmbPort = args[0];
             startAddress = initAddress;
             try
             {
