@@ -16,12 +16,13 @@ namespace IrSensor
             ushort[] frame = File.ReadAllText(args[1]).Split(new[] { ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(ushort.Parse).ToArray();
             ushort[] registers = new ushort[0x10000];
             registers[0x67] = 1;                                      // slave ID
-            registers[120] = (ushort)(frame.Length == 768 ? 0x32C : 0x32B);   // model code: iSN-812 (32x24) or iSN-811 (8x8)
+            int model = frame.Length == 768 ? 812 : 811;               // iSN-812 (32x24) or iSN-811 (8x8)
+            registers[120] = (ushort)model;                           // model code 0x32C or 0x32B
             frame.CopyTo(registers, 0xB0);
 
             var port = new SerialPort(args[0], 115200, Parity.None, 8, StopBits.One);
             port.Open();
-            Console.WriteLine("iSN-{0} stand-in answering on {1} with {2} values", frame.Length == 768 ? 812 : 811, args[0], frame.Length);
+            Console.WriteLine("iSN-{0} stand-in answering on {1} with {2} values", model, args[0], frame.Length);
             byte[] request = new byte[264];
             while (true)
             {
