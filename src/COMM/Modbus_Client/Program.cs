@@ -517,17 +517,8 @@ namespace Modbus_Client
         {
             double _x = x * in_x / out_x;
             double _y = y * in_y / out_y;
-            var (u2, g2) = GetCubicWeight(_x);
-            double[] u = u2;
-            int[] ix = g2;
-            var (v2, g3) = GetCubicWeight(_y);
-            double[] v = v2;
-            int[] iy = g3;
-
-            double[] a = u;
-            double[] b = v;
-            int[] rx = ix;
-            int[] ry = iy;
+            var (a, rx) = GetCubicWeight(_x);
+            var (b, ry) = GetCubicWeight(_y);
             double ans = 0;
 
             // sum of weight*data
@@ -543,11 +534,7 @@ namespace Modbus_Client
                     xx = xx < 0 ? 0 : xx;
                     xx = xx > in_x - 1 ? in_x - 1 : xx;
 
-                    double pll = data[yy * in_x + in_x - 1 - xx];
-                    double aa = a[i];
-                    double bb = b[j];
-
-                    ans += pll * aa * bb;
+                    ans += data[yy * in_x + in_x - 1 - xx] * a[i] * b[j];
                 }
             }
 
