@@ -126,10 +126,8 @@ namespace Modbus_Client
         /// <returns></returns>
         public static ushort[] ModbusMasterReadHoldingRegisters(byte slaveaddress, ushort startaddress, ushort numberofpoints)
         {
-            ushort[] resdata = new ushort[numberofpoints];
             //寄存器返回值
-            resdata = MasterMrtu.ReadHoldingRegisters(slaveaddress, startaddress, numberofpoints);
-            return resdata;
+            return MasterMrtu.ReadHoldingRegisters(slaveaddress, startaddress, numberofpoints);
         }
 
         /// <summary>
@@ -142,21 +140,19 @@ namespace Modbus_Client
             ushort startingAddress = 0x67;   
             ushort lastingAddress = 0x7e;   
             ushort llength = (ushort)(lastingAddress - startingAddress + 1);
-            ushort[] resdata = new ushort[llength];
+            ushort[] resdata;
 
             bool ret = true;
             try
             {
-                Array.Clear(resdata, 0, resdata.Length);
                 resdata = ModbusMasterReadHoldingRegisters(slaveID, startingAddress, llength);
-                if (!(resdata[0] == (ushort)ID))
+                if (resdata[0] != ID)
                     ret = false;
                 startingAddress = 68;
                 resdata[0] =0;
                 ModbusMasterWriteHoldingRegisters(slaveID, startingAddress, resdata, 1);
                 Thread.Sleep(100);
-                ushort[] check = new ushort[] { 999 };
-                check = ModbusMasterReadHoldingRegisters(slaveID, startingAddress, 1);
+                ushort[] check = ModbusMasterReadHoldingRegisters(slaveID, startingAddress, 1);
                 while (check[0] != resdata[0])
                 {
                     Thread.Sleep(100);
@@ -178,7 +174,7 @@ namespace Modbus_Client
         {
             if (MasterMrtu != null)
                 MasterMrtu.Dispose();   //dispose先前建的master instance
-            MasterMrtu = Modbus.Device.ModbusSerialMaster.CreateRtu(comPort);   //建立master instance
+            MasterMrtu = ModbusSerialMaster.CreateRtu(comPort);   //建立master instance
             MasterMrtu.Transport.Retries = 0;   //retry times
             MasterMrtu.Transport.ReadTimeout = TimeoutValue;    //read time out [mini sec]
         }
@@ -192,11 +188,9 @@ namespace Modbus_Client
             }
             else if (count < Maxcount)
             {
-                byte slaveaddr = 1;
+                byte slaveaddr = (byte)ID;
 
-                ushort[] resdata = new ushort[quantity];
-
-                resdata = MasterMrtu.ReadHoldingRegisters(slaveaddr, startAddress, (ushort)quantity);
+                ushort[] resdata = MasterMrtu.ReadHoldingRegisters(slaveaddr, startAddress, quantity);
                 for (int i = 0; i < resdata.Length- 1; i++)
                 {
                     irString += string.Format("{0},", resdata[i]);
@@ -226,14 +220,12 @@ namespace Modbus_Client
 
         public static void ReadModelInfo()
         {
-            byte slaveaddr = 1;
+            byte slaveaddr = (byte)ID;
 
             ushort host_ReadHoldingRegisters_addr = 100;
 
             ushort quantity = 21;
-            ushort[] resdata = new ushort[quantity];
-
-            resdata = MasterMrtu.ReadHoldingRegisters(slaveaddr, host_ReadHoldingRegisters_addr, quantity);
+            ushort[] resdata = MasterMrtu.ReadHoldingRegisters(slaveaddr, host_ReadHoldingRegisters_addr, quantity);
             byte[] _b = new byte[6];
             for (int i = 0; i < 3; i++)
             {
