@@ -343,7 +343,7 @@ namespace Modbus_Client
 
             short[] raw_data = new short[col_tmp * row_tmp];
 
-            BlInterp(_rawdata, _col, _row, ref raw_data, col_tmp, row_tmp);
+            BicubicInterp(_rawdata, _col, _row, ref raw_data, col_tmp, row_tmp);
 
             short maxtemp = raw_data.Max();
             short mintemp = raw_data.Min();
@@ -449,7 +449,7 @@ namespace Modbus_Client
             BB = Convert.ToByte(visB);
         }
 
-        public static void BlInterp(short[] in_array, int in_x, int in_y, ref short[] out_array, int out_x, int out_y)
+        public static void BicubicInterp(short[] in_array, int in_x, int in_y, ref short[] out_array, int out_x, int out_y)
         {
 
             for (int y = 0; y < out_y; y++)
