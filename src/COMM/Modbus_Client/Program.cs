@@ -246,7 +246,7 @@ namespace Modbus_Client
         {
             JsonTempData json = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonTempData>(jsondata);
             string m_dbname = "irdata_lannotra.db";
-            string cs2 = "Data Source=" + m_dbname + ";";
+            string connstr = "Data Source=" + m_dbname + ";";
             string sn = json.macno;
             string model = json.model;
             string irstr = json.irdata;
@@ -288,8 +288,8 @@ namespace Modbus_Client
                 if (!Directory.Exists(imgdirpath))
                     Directory.CreateDirectory(imgdirpath);
 
-                CreateDatabase(cs2, m_dbname);    //有儲存保證存在或未存在都有建立table;
-                InsertData(cs2, timestamp, model, irdata, imgdirpath);  //紀錄此次thermal data的文字
+                CreateDatabase(connstr, m_dbname);    //有儲存保證存在或未存在都有建立table;
+                InsertData(connstr, timestamp, model, irdata, imgdirpath);  //紀錄此次thermal data的文字
                 string imgpath = imgdirpath + imgname;
 
                 SaveImg(data, col, row, zoom, imgpath);
