@@ -341,20 +341,19 @@ namespace Modbus_Client
             int col_tmp = _col * _zoom;
             int row_tmp = _row * _zoom;
 
-            short[] raw_data = new short[col_tmp * row_tmp];
+            short[] zoom_data = new short[col_tmp * row_tmp];
 
-            BicubicInterp(_rawdata, _col, _row, ref raw_data, col_tmp, row_tmp);
+            BicubicInterp(_rawdata, _col, _row, ref zoom_data, col_tmp, row_tmp);
 
-            short maxtemp = raw_data.Max();
-            short mintemp = raw_data.Min();
+            short maxtemp = zoom_data.Max();
+            short mintemp = zoom_data.Min();
 
-            int temp;
-            temp = 0;
-            for (int y = 0; y < raw_data.Length; y++)
+            int sumtemp = 0;
+            for (int y = 0; y < zoom_data.Length; y++)
             {
-                temp += raw_data[y];
+                sumtemp += zoom_data[y];
             }
-            short meantemp = Convert.ToInt16(Math.Round((double)(temp / raw_data.Length)));
+            short meantemp = Convert.ToInt16(Math.Round((double)(sumtemp / zoom_data.Length)));
 
             byte[] output = new byte[col_tmp * row_tmp * 4];
             byte RR = 0;
@@ -362,14 +361,13 @@ namespace Modbus_Client
             byte BB = 0;
             byte AA = 255;
 
-            int kk;
-            kk = 0;
+            int kk = 0;
 
             for (int y = 0; y < row_tmp; y++)
             {
                 for (int x = col_tmp - 1; x >= 0; x--)
                 {
-                    GetColor(raw_data[y * col_tmp + x], maxtemp, mintemp, ref RR, ref GG, ref BB);
+                    GetColor(zoom_data[y * col_tmp + x], maxtemp, mintemp, ref RR, ref GG, ref BB);
                     output[kk] = BB;
                     output[kk + 1] = GG;
                     output[kk + 2] = RR;
